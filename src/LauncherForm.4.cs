@@ -32,7 +32,7 @@ internal sealed partial class LauncherForm : Form
             using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(20));
             using HttpResponseMessage response = await UpdateClient.GetAsync(LauncherManifestUrl, timeout.Token);
             response.EnsureSuccessStatusCode();
-            await using Stream stream = await response.Content.ReadAsStreamAsync();
+            using Stream stream = await response.Content.ReadAsStreamAsync();
             using JsonDocument document = await JsonDocument.ParseAsync(stream);
             string launcherVersion = document.RootElement.GetProperty("version").GetString()!;
             string sha256 = document.RootElement.GetProperty("sha256").GetString()!;
@@ -149,8 +149,8 @@ internal sealed partial class LauncherForm : Form
             using CancellationTokenSource timeout = new(TimeSpan.FromMinutes(30));
             using HttpResponseMessage response = await UpdateClient.GetAsync(LauncherDownloadUrl, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
             response.EnsureSuccessStatusCode();
-            await using Stream input = await response.Content.ReadAsStreamAsync(timeout.Token);
-            await using (FileStream output = new(stagePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1024 * 1024, true))
+            using Stream input = await response.Content.ReadAsStreamAsync(timeout.Token);
+            using (FileStream output = new(stagePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1024 * 1024, true))
             {
                 byte[] buffer = new byte[256 * 1024];
                 long received = 0;
@@ -185,7 +185,7 @@ internal sealed partial class LauncherForm : Form
             // The loop only catches an overlong body; a body shorter than the manifest size is
             // caught here.
             if (new FileInfo(stagePath).Length != release.SizeBytes) throw new InvalidDataException("Размер загруженного файла не совпадает с манифестом.");
-            await using (FileStream verifyStream = File.OpenRead(stagePath))
+            using (FileStream verifyStream = File.OpenRead(stagePath))
             {
                 updateCaption.Text = Tr("Проверка SHA-256…");
                 SetVersionBanner(updateCaption.Text, Color.White, Color.FromArgb(103, 72, 203));
@@ -263,7 +263,7 @@ internal sealed partial class LauncherForm : Form
             using CancellationTokenSource timeout = new(TimeSpan.FromMinutes(20));
             using HttpResponseMessage manifestResponse = await UpdateClient.GetAsync(CheckerManifestUrl, timeout.Token);
             manifestResponse.EnsureSuccessStatusCode();
-            await using Stream manifestStream = await manifestResponse.Content.ReadAsStreamAsync(timeout.Token);
+            using Stream manifestStream = await manifestResponse.Content.ReadAsStreamAsync(timeout.Token);
             using JsonDocument manifest = await JsonDocument.ParseAsync(manifestStream, cancellationToken: timeout.Token);
             JsonElement root = manifest.RootElement;
             string checkerVersionText = root.GetProperty("version").GetString()!;
@@ -293,8 +293,8 @@ internal sealed partial class LauncherForm : Form
             AppendUpdateLog($"Скачиваем чекер v{checkerVersion}…", Color.FromArgb(255, 185, 104));
             using HttpResponseMessage response = await UpdateClient.GetAsync(CheckerDownloadUrl, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
             response.EnsureSuccessStatusCode();
-            await using Stream input = await response.Content.ReadAsStreamAsync(timeout.Token);
-            await using (FileStream output = new(stagePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 256 * 1024, true))
+            using Stream input = await response.Content.ReadAsStreamAsync(timeout.Token);
+            using (FileStream output = new(stagePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 256 * 1024, true))
             {
                 byte[] buffer = new byte[128 * 1024];
                 long received = 0;
@@ -323,7 +323,7 @@ internal sealed partial class LauncherForm : Form
             // Catches a body shorter than the manifest size; overlong bodies were rejected inside
             // the loop.
             if (new FileInfo(stagePath).Length != sizeBytes) throw new InvalidDataException("Размер загруженного чекера не совпал с манифестом.");
-            await using (FileStream verifyStream = File.OpenRead(stagePath))
+            using (FileStream verifyStream = File.OpenRead(stagePath))
             {
                 updateCaption.Text = Tr("Проверка чекера…");
                 AppendUpdateLog("Проверяем SHA-256 чекера…");
@@ -403,7 +403,7 @@ internal sealed partial class LauncherForm : Form
     {
         // Produces a PowerShell single-quoted literal, so no variables are expanded inside it;
         // embedded quotes are doubled, e.g. O'Brien becomes 'O''Brien'.
-        string Ps(string value) => "'" + value.Replace("'", "''", StringComparison.Ordinal) + "'";
+        string Ps(string value) => "'" + value.Replace("'", "''") + "'";
         return string.Join(Environment.NewLine,
             "$ErrorActionPreference = 'Stop'",
             "$foxParentProcessId = " + parentPid,
@@ -443,7 +443,7 @@ internal sealed partial class LauncherForm : Form
     /// Wraps the path in double quotes for the powershell.exe command line and backslash-escapes
     /// any embedded double quote.
     /// </summary>
-    private static string QuoteArgument(string value) => "\"" + value.Replace("\"", "\\\"", StringComparison.Ordinal) + "\"";
+    private static string QuoteArgument(string value) => "\"" + value.Replace("\"", "\\\"") + "\"";
 
     private async Task RefreshTelegramNewsAsync()
     {

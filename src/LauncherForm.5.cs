@@ -158,9 +158,9 @@ namespace SysaNia
         {
             string[] candidates =
             {
-                GetRegistryPath(Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam")),
-                GetRegistryPath(Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Valve\\Steam")),
-                GetRegistryPath(Registry.LocalMachine.OpenSubKey("SOFTWARE\\Valve\\Steam")),
+                GetSteamPath(Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam")),
+                GetSteamPath(Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Valve\\Steam")),
+                GetSteamPath(Registry.LocalMachine.OpenSubKey("SOFTWARE\\Valve\\Steam")),
                 Environment.GetEnvironmentVariable("ProgramFiles(x86)") == null ? null : Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles(x86)"), "Steam"),
                 Environment.GetEnvironmentVariable("ProgramFiles") == null ? null : Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles"), "Steam")
             };

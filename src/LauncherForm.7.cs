@@ -287,7 +287,7 @@ internal sealed partial class LauncherForm : Form
     {
         // The update check finishes before news and announcements load. Those two then run in
         // parallel.
-        await CheckLauncherUpdatesAsync(userInitiated: false);
+        await CheckLauncherUpdatesAsync(showNoUpdate: false);
         await Task.WhenAll(RefreshTelegramNewsAsync(), RefreshAnnouncementsAsync());
     }
 

@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using System.Drawing;
-using LauncherPrivacy;
+using static SysaNia.LauncherPrivacy;
 
 namespace SysaNia;
 
@@ -150,7 +150,7 @@ internal sealed partial class LauncherForm : Form
     /// </summary>
     private static Version LocalLauncherVersion => typeof(Program).Assembly.GetName().Version ?? new Version(1, 2, 9);
     private static string LocalVersionText => LocalLauncherVersion.ToString(3);
-    private static LauncherLanguage CurrentLanguage { get; set; }
+    private static LauncherLanguage CurrentLanguage { get; set; } = LauncherLocalization.Load();
 
     private void BuildAnnouncementPanel()
     {
@@ -341,9 +341,6 @@ internal sealed partial class LauncherForm : Form
             ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
                 certificate is not null && FoxSecure.PinnedServerCertificate(certificate)
         });
-        client.DefaultRequestVersion = Version.Parse("1.1");
-        // Asks for HTTP/1.1 and allows falling back to a lower version, never a higher one.
-        client.DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower;
         client.DefaultRequestHeaders.UserAgent.ParseAdd($"FOX Rust Launcher {LocalVersionText}");
         client.Timeout = TimeSpan.FromSeconds(12);
         try

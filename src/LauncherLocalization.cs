@@ -453,7 +453,7 @@ internal static class LauncherLocalization
             .Select(match => match.Groups[1].Value)
             .Distinct()
             .ToArray();
-        string expression = Regex.Replace(Regex.Escape(candidate), @"\\\{(\d+)\\\}",
+        string expression = Regex.Replace(Regex.Escape(candidate), @"\\\{(\d+)\}",
             match => "(?<p" + match.Groups[1].Value + ">.+?)");
         // The anchors require the whole text to match, not just a substring of it.
         Match result = Regex.Match(text, "^" + expression + "$", RegexOptions.Singleline);

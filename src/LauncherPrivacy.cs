@@ -10,7 +10,7 @@ namespace SysaNia;
 
 internal static class LauncherPrivacy
 {
-    private const string Root = "https://game-panel.example/panel/api/";
+    private static readonly string Root = LauncherEndpoint.Url("https://game-panel.example/panel/api/");
     private static readonly HttpClient Http;
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private static readonly string Data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FOX GUARD", "Privacy");

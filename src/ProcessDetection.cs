@@ -16,7 +16,7 @@ namespace SysaNia;
 
 internal sealed class ProcessDetection
 {
-    private const string Root = "https://launcher-panel.example/panel/api/anticheat/";
+    internal static readonly string Root = LauncherEndpoint.Url("https://launcher-panel.example/panel/api/anticheat/");
     /// <summary>
     /// Redirects are not followed, so a 3xx reply counts as a failure. Responses are capped at 2
     /// MiB and calls at 4 seconds.

@@ -37,7 +37,7 @@ internal static class HardwareIdentity
             if (formattedLength < 4 || offset + formattedLength > read || buffer[offset] == 127) return null;
             if (buffer[offset] == 1 && formattedLength >= 24)
             {
-                var uuid = new Guid(buffer.AsSpan(offset + 8, 16));
+                var uuid = new Guid(buffer.AsSpan(offset + 8, 16).ToArray());
                 // All-zero and all-FF UUIDs are the SMBIOS "not set" values and identify no
                 // machine.
                 if (uuid == Guid.Empty || uuid == Guid.Parse("ffffffff-ffff-ffff-ffff-ffffffffffff")) return null;

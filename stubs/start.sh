@@ -1,0 +1,20 @@
+#!/usr/bin/env bash
+# Builds the launcher and the stand-ins, starts the stand-ins on this machine, and runs the
+# launcher pointed at them (SYSANIA_ENDPOINT). Each stubs/start.d/*.sh part prepares one area.
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+run="$root/stubs/.run"
+mkdir -p "$run"
+dotnet build "$root/src" -v q -nologo
+dotnet build "$root/stubs/StandIn" -v q -nologo
+if [ -z "${DISPLAY:-}" ]; then
+  Xvfb :99 -screen 0 1600x900x24 >"$run/xvfb.log" 2>&1 &
+  export DISPLAY=:99
+fi
+export SYSANIA_ENDPOINT=http://127.0.0.1:5080 SYSANIA_RUN="$run" PATH="$root/stubs/bin:$PATH"
+dotnet "$root/stubs/StandIn/bin/Debug/net10.0/StandIn.dll" "$root/stubs/data" 5080 >"$run/standin.log" 2>&1 &
+pids=($!)
+launcher_env=()
+for part in "$root"/stubs/start.d/*.sh; do [ -e "$part" ] && source "$part"; done
+trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
+env "${launcher_env[@]}" mono "$root/src/bin/Debug/net48/SysaNia.exe" "$@"

@@ -1,0 +1,143 @@
+using System.Net;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using System.Text;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SysaNia.Tests;
+
+/// <summary>
+/// Test set-up shared by every test: a scratch home folder, the launcher pointed at a local web
+/// server through SYSANIA_ENDPOINT, and one WinForms thread that runs the forms.
+/// </summary>
+internal static class Harness
+{
+    public const int Port = 5091;
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "sysania-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Setup()
+    {
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        Environment.SetEnvironmentVariable("SYSANIA_ENDPOINT", $"http://127.0.0.1:{Port}");
+        Environment.SetEnvironmentVariable("ProgramFiles(x86)", Path.Combine(Home, "programs"));
+    }
+
+    private static readonly Lazy<SynchronizationContext> UiContext = new(() =>
+    {
+        var ready = new TaskCompletionSource<SynchronizationContext>();
+        var thread = new Thread(() =>
+        {
+            Application.EnableVisualStyles();
+            var context = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            ready.SetResult(context);
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return ready.Task.Result;
+    });
+
+    /// <summary>Runs the body on the WinForms thread and waits for it, rethrowing its failure.</summary>
+    public static void Ui(Func<Task> body, int seconds = 60)
+    {
+        var done = new TaskCompletionSource<bool>();
+        UiContext.Value.Post(async _ =>
+        {
+            try { await body(); done.SetResult(true); }
+            catch (Exception error) { done.SetException(error); }
+        }, null);
+        if (!done.Task.Wait(TimeSpan.FromSeconds(seconds))) throw new TimeoutException("The UI step did not finish.");
+        if (done.Task.Exception is { } failure) ExceptionDispatchInfo.Capture(failure.InnerException!).Throw();
+    }
+
+    public static void Ui(Action body) => Ui(() => { body(); return Task.CompletedTask; });
+
+    /// <summary>Reads a private field or property of the form (or any object).</summary>
+    public static T Get<T>(this object owner, string name)
+    {
+        for (Type? type = owner.GetType(); type is not null; type = type.BaseType)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+            if (type.GetField(name, flags) is { } field) return (T)field.GetValue(field.IsStatic ? null : owner)!;
+            if (type.GetProperty(name, flags) is { } property) return (T)property.GetValue(owner)!;
+        }
+        throw new MissingMemberException(owner.GetType().Name, name);
+    }
+
+    /// <summary>Calls a private method and awaits it when it returns a task.</summary>
+    public static async Task<object?> Call(this object owner, string name, params object?[] args)
+    {
+        var method = owner.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+            .First(item => item.Name == name && item.GetParameters().Length == args.Length);
+        object? result;
+        try { result = method.Invoke(method.IsStatic ? null : owner, args); }
+        catch (TargetInvocationException error) { ExceptionDispatchInfo.Capture(error.InnerException!).Throw(); throw; }
+        if (result is not Task task) return result;
+        await task;
+        return task.GetType().GetProperty("Result")?.GetValue(task);
+    }
+
+    /// <summary>Every control below the parent, depth first.</summary>
+    public static IEnumerable<Control> All(this Control parent)
+    {
+        foreach (Control child in parent.Controls)
+        {
+            yield return child;
+            foreach (Control nested in child.All()) yield return nested;
+        }
+    }
+
+    /// <summary>Lets queued UI work and pending awaits run for a while.</summary>
+    public static async Task Pump(int milliseconds = 200)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        while (DateTime.UtcNow < until) { Application.DoEvents(); await Task.Delay(20); }
+    }
+}
+
+/// <summary>A small local web server for one test: routes "METHOD /path" to a reply.</summary>
+internal sealed class TestWeb : IDisposable
+{
+    private readonly HttpListener listener = new();
+    private readonly Dictionary<string, Func<HttpListenerRequest, string, (int Status, string Body)>> routes = new();
+    public readonly List<string> Requests = new();
+
+    public TestWeb()
+    {
+        listener.Prefixes.Add($"http://127.0.0.1:{Harness.Port}/");
+        listener.Start();
+        _ = Task.Run(ServeAsync);
+    }
+
+    public TestWeb Map(string route, Func<HttpListenerRequest, string, (int, string)> reply) { lock (routes) routes[route] = reply; return this; }
+    public TestWeb Map(string route, string json) => Map(route, (_, _) => (200, json));
+
+    private async Task ServeAsync()
+    {
+        while (listener.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await listener.GetContextAsync(); } catch { return; }
+            string body;
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
+            string key = context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath;
+            Func<HttpListenerRequest, string, (int, string)>? reply;
+            lock (routes) { Requests.Add(key + " " + body); routes.TryGetValue(key, out reply); }
+            var (status, text) = reply?.Invoke(context.Request, body) ?? (404, "");
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = text.StartsWith("<") ? "text/html; charset=utf-8" : "application/json";
+            await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+    }
+
+    public void Dispose() { listener.Stop(); listener.Close(); }
+}
