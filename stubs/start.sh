@@ -11,9 +11,12 @@ if [ -z "${DISPLAY:-}" ]; then
   Xvfb :99 -screen 0 1600x900x24 >"$run/xvfb.log" 2>&1 &
   export DISPLAY=:99
 fi
-export SYSANIA_ENDPOINT=http://127.0.0.1:5080 SYSANIA_RUN="$run" PATH="$root/stubs/bin:$PATH"
-dotnet "$root/stubs/StandIn/bin/Debug/net10.0/StandIn.dll" "$root/stubs/data" 5080 >"$run/standin.log" 2>&1 &
+port=${SYSANIA_PORT:-5080}
+export SYSANIA_ENDPOINT=http://127.0.0.1:$port SYSANIA_RUN="$run" PATH="$root/stubs/bin:$PATH"
+dotnet "$root/stubs/StandIn/bin/Debug/net10.0/StandIn.dll" "$root/stubs/data" "$port" >"$run/standin.log" 2>&1 &
 pids=($!)
+# Waits until the stand-in answers, so the launcher's first requests reach it.
+for _ in $(seq 100); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
 launcher_env=()
 for part in "$root"/stubs/start.d/*.sh; do [ -e "$part" ] && source "$part"; done
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT

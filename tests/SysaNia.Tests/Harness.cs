@@ -14,7 +14,7 @@ namespace SysaNia.Tests;
 /// </summary>
 internal static class Harness
 {
-    public const int Port = 5091;
+    public static readonly int Port = int.TryParse(Environment.GetEnvironmentVariable("SYSANIA_TEST_PORT"), out int port) ? port : 5091;
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "sysania-tests-" + Guid.NewGuid().ToString("N"));
 
     [ModuleInitializer]
@@ -140,4 +140,35 @@ internal sealed class TestWeb : IDisposable
     }
 
     public void Dispose() { listener.Stop(); listener.Close(); }
+}
+
+/// <summary>A local A2S_INFO responder for one test; it asks for a challenge first.</summary>
+internal sealed class TestQueryServer : IDisposable
+{
+    private readonly System.Net.Sockets.UdpClient udp;
+    public readonly int Port;
+    public int Queries;
+
+    public TestQueryServer(string name, string map, int players, int maxPlayers, int port = 0)
+    {
+        udp = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+        Port = ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
+        byte[] challenge = { 0xFF, 0xFF, 0xFF, 0xFF, 0x41, 1, 2, 3, 4 };
+        var info = new List<byte> { 0xFF, 0xFF, 0xFF, 0xFF, 0x49, 17 };
+        foreach (string text in new[] { name, map, "rust", "Rust" }) { info.AddRange(Encoding.UTF8.GetBytes(text)); info.Add(0); }
+        info.AddRange(new byte[] { 0, 0, (byte)players, (byte)maxPlayers, 0 });
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                System.Net.Sockets.UdpReceiveResult request;
+                try { request = await udp.ReceiveAsync(); } catch { return; }
+                Interlocked.Increment(ref Queries);
+                byte[] reply = request.Buffer.Length == 29 && request.Buffer.Skip(25).SequenceEqual(challenge.Skip(5)) ? info.ToArray() : challenge;
+                await udp.SendAsync(reply, reply.Length, request.RemoteEndPoint);
+            }
+        });
+    }
+
+    public void Dispose() => udp.Close();
 }
