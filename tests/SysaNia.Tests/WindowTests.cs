@@ -22,6 +22,9 @@ public class WindowTests
             Assert.Contains("АКТУАЛЬНАЯ ИНФОРМАЦИЯ", texts);
             Assert.Equal(5, form.Get<System.Collections.IList>("serverCards").Count);
             Assert.True(form.Get<Label>("steamState").Visible);
+            // The desktop shortcut needs Windows COM: here it ends in its footer message.
+            await form.Call("CreateDesktopShortcut");
+            Assert.StartsWith("Не удалось создать ярлык", form.Get<Label>("footer").Text);
             form.Close();
             Assert.True(form.IsDisposed);
         });
