@@ -20,4 +20,8 @@ for _ in $(seq 100); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && brea
 launcher_env=()
 for part in "$root"/stubs/start.d/*.sh; do [ -e "$part" ] && source "$part"; done
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
-env "${launcher_env[@]}" mono "$root/src/bin/Debug/net48/SysaNia.exe" "$@"
+# Mono hands an address to open in the browser to process_create, which finds no such program
+# here; its process log (on standard output) names the address, kept in stubs/.run/opened.log.
+env "${launcher_env[@]}" MONO_LOG_LEVEL=debug MONO_LOG_MASK=io-layer-process \
+  mono "$root/src/bin/Debug/net48/SysaNia.exe" "$@" \
+  | sed -un "s/^Mono: process_create: Couldn't find executable \(.*:\/\/.*\)/\1/p" >>"$run/opened.log"
