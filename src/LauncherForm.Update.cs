@@ -13,7 +13,14 @@ internal sealed partial class LauncherForm
     private Version? promptedUpdate;
     private bool updateCheckInProgress, fileDownloadInProgress;
 
-    // Placeholders until the update issue is done.
-    private Task OnUpdateClicked() => CheckLauncherUpdatesAsync(true);
-    private void ShowVersionPreview(bool available) { }
+    /// <summary>
+    /// The header banner and the settings button: a verified pending release is downloaded and
+    /// installed, otherwise the server is asked again and "no update" is reported too.
+    /// </summary>
+    private Task OnUpdateClicked() =>
+        availableUpdate is { } release ? DownloadAndInstallUpdateAsync(release) : CheckLauncherUpdatesAsync(showNoUpdate: true);
+
+    /// <summary>Puts the banner back from "checking" to the installed version, or to "update needed".</summary>
+    private void ShowVersionPreview(bool available) =>
+        SetVersionBanner(available ? "НУЖНО ОБНОВИТЬ" : $"ЛАУНЧЕР  v{LocalVersionText}", Color.White, available ? FoxOrange : SurfaceRaised);
 }
