@@ -128,6 +128,7 @@ internal sealed partial class LauncherForm : Form
         announcementTimer.Tick += async (_, _) => await RefreshAnnouncementsAsync();
         announcementTimer.Start();
         serverStatusTimer.Start();
+        BindLauncherPresence();
         Shown += (_, _) =>
         {
             _ = RefreshServerStatusesAsync();

@@ -51,11 +51,70 @@ internal sealed partial class LauncherForm
 
     private string GetPlayArguments(string address) => BuildGameStartInfo(clientPath, address).Arguments;
 
-    // Placeholders until the servers issue is done.
-    private List<ServerLink?> ReadServerLinks() => new();
-    private void RenderManagedDeck() { }
-    private void PaintManagedStatuses() { }
-    private Task RefreshManagedStatusesAsync() => Task.CompletedTask;
+    /// <summary>The server-links file beside the exe; a missing or broken file gives none.</summary>
+    private List<ServerLink?> ReadServerLinks()
+    {
+        try { return JsonSerializer.Deserialize<List<ServerLink?>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "server-links.json")), ServerCatalogJson) ?? new(); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) { return new(); }
+    }
+
+    /// <summary>The status label of each card in the published deck, by server key.</summary>
+    private readonly List<((string Address, int QueryPort) Key, Label Status)> managedStatusLabels = new();
+
+    /// <summary>
+    /// One card per published server, best rank first, in the look of the built-in cards: as
+    /// many columns as the deck's width holds at 236 px or more.
+    /// </summary>
+    private void RenderManagedDeck()
+    {
+        if (managedServerDeck is not { } deck || managedCatalog is not { } catalog) return;
+        deck.SuspendLayout();
+        foreach (Control old in deck.Controls.Cast<Control>().ToArray()) old.Dispose();
+        foreach (var gone in originalControlTexts.Keys.Where(control => control.IsDisposed).ToArray()) originalControlTexts.Remove(gone);
+        managedStatusLabels.Clear();
+        int width = deck.Width - SystemInformation.VerticalScrollBarWidth, columns = Math.Max(1, width / 248);
+        foreach (var server in catalog.Servers.OrderBy(server => server.Rank))
+        {
+            Label status = new(), folder = new();
+            var view = RenderServerCard(server.Badge ?? server.Profile switch { "main" => "Основной", "aim" => "AIM", _ => "DEVBLOG " + server.Profile },
+                server.Name, server.Description ?? "", server.Address, server.Id ?? "", server.ProjectUrl ?? "https://t.me/example_channel",
+                status, folder, new GuardButton(), server.Profile, server.Name, deck, server.Rank == 1);
+            PlaceServerCard(view, new Rectangle(0, 0, width / columns - 12, 165));
+            // The texts are kept in Russian for the next language switch and shown in the current one.
+            foreach (Control child in view.Panel.Controls)
+                if (child != status && child != folder) { originalControlTexts[child] = child.Text; child.Text = Tr(child.Text); }
+            // The folder label follows the profile's own folder label.
+            var source = GetClientFolderLabel(server.Profile);
+            EventHandler mirror = (_, _) => { folder.Text = source.Text; folder.ForeColor = source.ForeColor; };
+            mirror(null, EventArgs.Empty);
+            source.TextChanged += mirror; source.ForeColorChanged += mirror;
+            folder.Disposed += (_, _) => { source.TextChanged -= mirror; source.ForeColorChanged -= mirror; };
+            managedStatusLabels.Add(((server.Address, server.QueryPort), status));
+        }
+        deck.ResumeLayout(true);
+        PaintManagedStatuses();
+    }
+
+    /// <summary>A server not queried yet shows the checking text.</summary>
+    private void PaintManagedStatuses()
+    {
+        foreach (var (key, status) in managedStatusLabels)
+            if (managedLiveStatus.TryGetValue(key, out var info)) SetServerStatus(status, info);
+            else SetServerStatus(status, null, true);
+    }
+
+    /// <summary>Queries every published server on its address's host and its query port.</summary>
+    private async Task RefreshManagedStatusesAsync()
+    {
+        if (previewMode || managedCatalog is not { } catalog) return;
+        var keys = catalog.Servers.Select(server => (server.Address, server.QueryPort)).Distinct().ToArray();
+        var results = await Task.WhenAll(keys.Select(key => RustServerQuery.QueryAsync(key.Address.Substring(0, key.Address.LastIndexOf(':')), key.QueryPort)));
+        if (IsDisposed || managedCatalog is null) return;
+        // A catalog accepted meanwhile has dropped the keys it no longer holds; their answers are not kept.
+        var current = managedCatalog.Servers.Select(server => (server.Address, server.QueryPort)).ToHashSet();
+        for (int i = 0; i < keys.Length; i++) if (current.Contains(keys[i])) managedLiveStatus[keys[i]] = results[i];
+        PaintManagedStatuses();
+    }
 
     private sealed record PublishedCatalog(string Revision, PublishedServer[] Servers);
     private sealed record PublishedServer(string? Id, string Name, string Address, int QueryPort, string Profile, int Rank, string? Badge, string? Description, string? ProjectUrl);
