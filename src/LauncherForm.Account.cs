@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using static SysaNia.LauncherPrivacy;
 
 namespace SysaNia;
@@ -19,8 +20,76 @@ internal sealed partial class LauncherForm
     private string avatarFor = "";
     private DateTimeOffset nextAvatarRefresh;
 
-    // Placeholder until the account issue is done.
-    private void BindAccountStatus(Panel card) { }
+    private readonly System.Windows.Forms.Timer accountTimer = new() { Interval = 1000 };
+    private string accountFor = "";
+    private long accountSampledAt, accountFetchedAt;
+    private bool accountChecking;
+
+    /// <summary>
+    /// Puts the account status line into the home account card. Each second the line is redrawn
+    /// (a temporary block counts down); the panel is asked again every minute or when the Steam
+    /// ID changes.
+    /// </summary>
+    private void BindAccountStatus(Panel card)
+    {
+        accountStatus.SetBounds(294, 63, 452, 17);
+        accountStatus.Font = new Font(GuardFont, 7.5F, FontStyle.Bold);
+        accountStatus.ForeColor = Muted;
+        card.Controls.Add(accountStatus);
+        if (previewMode) return;
+        accountTimer.Tick += async (_, _) => await RefreshAccountStatusAsync();
+        Shown += async (_, _) =>
+        {
+            accountTimer.Start();
+            await Task.WhenAll(RefreshPrivacyAsync(), RefreshAccountStatusAsync());
+        };
+        FormClosed += (_, _) => accountTimer.Dispose();
+    }
+
+    private async Task RefreshAccountStatusAsync()
+    {
+        string steam = steamId.Text;
+        // Nothing is fetched without a valid Steam ID.
+        if (!LauncherPrivacy.ValidSteam(steam)) { currentAccount = null; accountFor = ""; }
+        else if (!accountChecking && (steam != accountFor || Stopwatch.GetElapsedTime(accountFetchedAt) >= TimeSpan.FromMinutes(1)))
+        {
+            accountChecking = true;
+            accountFor = steam; accountFetchedAt = Stopwatch.GetTimestamp();
+            ProcessDetection.Account? account = null;
+            try
+            {
+                account = await ProcessDetection.CheckAccountAsync(steam, currentGuardAddress ?? ServerAddress,
+                    currentGuardClient?.ActiveToken, CancellationToken.None);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or System.Text.Json.JsonException) { }
+            finally { accountChecking = false; }
+            if (IsDisposed) return;
+            // An answer that arrives after the Steam ID changed belongs to the old account.
+            if (steamId.Text != steam) accountFor = "";
+            else { currentAccount = account; accountSampledAt = Stopwatch.GetTimestamp(); }
+        }
+        ShowAccountStatus();
+        UpdateLiveSections();
+    }
+
+    private void ShowAccountStatus()
+    {
+        var account = currentAccount;
+        (string text, Color color) = !LauncherPrivacy.ValidSteam(steamId.Text) ? ("нет Steam ID", Muted)
+            : account is null ? (accountFor.Length == 0 ? "" : "панель не ответила", Muted)
+            : account.Status switch
+            {
+                "clear" => ("доступ открыт", Color.FromArgb(103, 220, 151)),
+                "review" => ("на проверке", Color.FromArgb(255, 185, 104)),
+                "temporary" => ("временная блокировка · осталось " + ProcessDetection.FormatCountdown(
+                    (account.ExpiresUtc ?? account.ServerUtc) - ProcessDetection.ServerTime(account.ServerUtc, accountSampledAt)),
+                    Color.FromArgb(255, 116, 112)),
+                "permanent" => ("постоянная блокировка", Color.FromArgb(255, 116, 112)),
+                _ => (account.Status, Muted)
+            };
+        accountStatus.Text = "● Статус аккаунта · " + text;
+        accountStatus.ForeColor = color;
+    }
 
     private async Task RefreshPrivacyAsync()
     {
