@@ -38,6 +38,7 @@ internal sealed partial class LauncherForm
         card.Controls.Add(accountStatus);
         if (previewMode) return;
         accountTimer.Tick += async (_, _) => await RefreshAccountStatusAsync();
+        // The privacy policy is refreshed once after the window shows.
         Shown += async (_, _) =>
         {
             accountTimer.Start();
