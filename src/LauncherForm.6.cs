@@ -116,7 +116,7 @@ internal sealed partial class LauncherForm : Form
     /// <summary>
     /// Any failure, such as no such process or access denied, counts as not alive.
     /// </summary>
-    private static bool IsProcessAlive(int processId)
+    internal static bool IsProcessAlive(int processId)
     {
         try
         {

@@ -27,7 +27,37 @@ internal sealed partial class LauncherForm
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern bool SetWindowText(IntPtr window, string text);
 
-    // Placeholders until the game issue is done.
-    private Task<bool> CheckBeforeLaunchAsync(string address) => Task.FromResult(false);
-    private LauncherPrivacy.Choice? ChoiceFor(string steam) => Volatile.Read(ref privacyChoice);
+    /// <summary>
+    /// The consent (a dismissed dialog stops the launch), the account check (a permanent or
+    /// temporary block stops it with its reason; no answer does not), then a detector prepared
+    /// for this Steam ID and address, bounded in time, whose failure does not stop the launch.
+    /// </summary>
+    private async Task<bool> CheckBeforeLaunchAsync(string address)
+    {
+        var steam = steamId.Text;
+        if (!ConfirmPrivacy(steam)) return false;
+        try
+        {
+            if (await ProcessDetection.CheckAccountAsync(steam, address, currentGuardClient?.ActiveToken, CancellationToken.None) is { Status: "permanent" or "temporary" } account)
+            {
+                MessageBox.Show(this, string.Format("Доступ к серверам закрыт.\nПричина: {0}\nОкончание: {1}", account.Reason ?? "—",
+                    account.ExpiresUtc?.LocalDateTime.ToString("g") ?? "—"), "FOX GUARD", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return false;
+            }
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or System.Text.Json.JsonException) { }
+        var detector = new ProcessDetection();
+        try
+        {
+            using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+            await detector.PrepareAsync(steam, address, limit.Token);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or System.Text.Json.JsonException) { }
+        preparedDetector = detector;
+        return true;
+    }
+
+    /// <summary>The consent choice that stands for this Steam ID, if any.</summary>
+    private LauncherPrivacy.Choice? ChoiceFor(string steam) =>
+        Volatile.Read(ref privacyChoice) is { } choice && choice.SteamId == steam ? choice : null;
 }

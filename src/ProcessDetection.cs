@@ -200,6 +200,63 @@ internal sealed class ProcessDetection
     private static string? Crop(string? value, int length) =>
         value is null ? null : new string(value.Where(c => !char.IsControl(c)).Take(length).ToArray());
 
+    /// <summary>
+    /// Opens the panel session for the player on that address (null: the server the panel sees
+    /// the player on). Null while the panel refuses it (403): the player is not yet logged in
+    /// there with consent.
+    /// </summary>
+    internal static async Task<Session?> OpenAsync(string steamId, string? address, bool processConsent, CancellationToken ct)
+    {
+        using var response = await Http.PostAsJsonAsync(Root + "session", new { steamId, address, processConsent, clientVersion = "3.1.7" }, ct).ConfigureAwait(false);
+        if (response.StatusCode == HttpStatusCode.Forbidden) return null;
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<Session>(ct).ConfigureAwait(false);
+    }
+
+    /// <summary>A request on the session, with its bearer token and an optional JSON body.</summary>
+    internal static Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, Session session, object? body, CancellationToken ct)
+    {
+        var request = new HttpRequestMessage(method, Root + path) { Content = body is null ? null : JsonContent.Create(body) };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.Token);
+        return Http.SendAsync(request, ct);
+    }
+
+    /// <summary>
+    /// Runs a check once the catalog's interval has passed since the last completed one; null when
+    /// none was due. The first check adds the preflight findings made for the same Steam ID and
+    /// address. Each finding is queued once, on disk per Steam ID and server, and the queue is
+    /// sent; Reported is false while the panel refuses it, and a lost connection throws with the
+    /// queue kept for the next check.
+    /// </summary>
+    internal async Task<(int Processes, bool Reported)?> CheckAsync(string steamId, string? address, Session session, CancellationToken ct)
+    {
+        await RefreshAsync(ct).ConfigureAwait(false);
+        if (LastCheck is { } last && DateTimeOffset.UtcNow - last < TimeSpan.FromSeconds(_catalog!.Settings.Interval)) return null;
+        var found = await Task.Run(() => Scan(ct), ct).ConfigureAwait(false);
+        if (_preflightSteam == steamId && _preflightAddress == address) found.InsertRange(0, _preflight);
+        _preflight.Clear();
+        _preflightSteam = _preflightAddress = null;
+        var processes = Process.GetProcesses();
+        foreach (var process in processes) process.Dispose();
+        Volatile.Write(ref _lastCheck, DateTimeOffset.UtcNow.UtcTicks);
+
+        var file = QueueFile(steamId, session.ServerId);
+        var queue = ReadQueue(file);
+        foreach (var finding in found)
+        {
+            var key = finding.RuleId + "|" + finding.Name + "|" + finding.Sha256;
+            if (_reported.ContainsKey(key)) continue;
+            _reported[key] = finding.ObservedUtc;
+            queue.Add(finding with { ServerId = session.ServerId });
+        }
+        SaveQueue(file, queue);
+        if (queue.Count == 0) return (processes.Length, true);
+        using var response = await SendAsync(HttpMethod.Post, "findings", session, new { findings = queue }, ct).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode) return (processes.Length, false);
+        SaveQueue(file, []);
+        return (processes.Length, true);
+    }
+
     private static string QueueFile(string steamId, string serverId) =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FOX GUARD", "Findings", steamId + "-" + serverId + ".json");
 
