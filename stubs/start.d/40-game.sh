@@ -1,7 +1,9 @@
 # Game: builds the game client stand-in (stubs/game/client.c, a native program, since Mono runs a
 # managed .exe as mono itself) as RustClient.exe and "Rust DirectX11.exe" in the stand-in game
-# folder stubs/.run/game, with the startup mod's picture BepInEx/plugins/FOX_Startup.png.
-game="$run/game"
+# folder stubs/game/Rust (not under the hidden stubs/.run, which Mono's folder picker does not
+# list; stubs/game/.gitignore keeps it out of git), with the startup mod's picture
+# BepInEx/plugins/FOX_Startup.png.
+game="$root/stubs/game/Rust"
 mkdir -p "$game/BepInEx/plugins"
 gcc -O2 -o "$game/RustClient.exe" "$root/stubs/game/client.c"
 cp "$game/RustClient.exe" "$game/Rust DirectX11.exe"

@@ -26,7 +26,6 @@ public class GameTests
 
     static string Repo([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
 
-    /// <summary>A game folder with copies of the stand-in client; a tail byte makes each copy's hash its own.</summary>
     static string Folder(string name, params string[] exes)
     {
         var folder = Path.Combine(Harness.Home, "games", name);
@@ -49,7 +48,6 @@ public class GameTests
 
     static string Rule(string id, string kind, string value) => $"{{\"id\":\"{id}\",\"name\":\"{id}\",\"kind\":\"{kind}\",\"value\":\"{value}\",\"level\":\"high\",\"enabled\":true}}";
 
-    /// <summary>The panel: a session that opens, admin requests from the queue, reports taken.</summary>
     TestWeb Panel(bool screenshot = false)
     {
         _ = Client.Value;
@@ -67,9 +65,9 @@ public class GameTests
             if (DateTime.UtcNow > end) throw new TimeoutException("condition not reached");
     }
 
-    /// <summary>Clicks the button of that text on the next other forms that show it, once on each.</summary>
-    static void Answer(string button, int forms = 1)
+    static List<string> Answer(string button, int forms = 1)
     {
+        var texts = new List<string>();
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         var answered = new HashSet<Form>();
         timer.Tick += (_, _) =>
@@ -78,15 +76,16 @@ public class GameTests
                 if (form is not LauncherForm && !answered.Contains(form) && form.All().OfType<Button>().FirstOrDefault(item => item.Text.Trim('&') == button) is { } found)
                 {
                     answered.Add(form);
+                    texts.Add(form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form) as string ?? form.Text);
                     if (answered.Count == forms) timer.Dispose();
                     found.PerformClick();
                     return;
                 }
         };
         timer.Start();
+        return texts;
     }
 
-    /// <summary>A launcher whose manual detection has found a game started by hand from the saved main folder.</summary>
     static async Task<(LauncherForm Form, Process Game)> Detected(string folder)
     {
         File.WriteAllText(Path.Combine(Harness.Home, ".local", "share", "FOX", "Launcher", "main-client.txt"), folder);
@@ -99,7 +98,7 @@ public class GameTests
     }
 
     [Fact]
-    public void FolderButtonsRefuseAFolderWithoutTheGameAndKeepARightOneAcrossARestart()
+    public void FolderButtonsRefuseAWrongFolderAndKeepARightOne()
     {
         Harness.Ui(async () =>
         {
@@ -126,7 +125,7 @@ public class GameTests
     }
 
     [Fact]
-    public void PlayStartsTheGameWithConnectShowsTheSplashAndActivatesTheSession()
+    public void PlayStartsTheGameWithSplashAndSession()
     {
         var folder = Folder("play", "RustClient.exe");
         Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "plugins"));
@@ -151,7 +150,7 @@ public class GameTests
     }
 
     [Fact]
-    public void ABlockedAccountSeesItsReasonAndNothingStarts()
+    public void BlockedAccountSeesReasonNothingStarts()
     {
         var folder = Folder("blocked", "RustClient.exe");
         File.WriteAllText(Path.Combine(Harness.Home, ".local", "share", "FOX", "Launcher", "main-client.txt"), folder);
@@ -160,12 +159,9 @@ public class GameTests
         {
             using var form = new LauncherForm();
             form.Show();
-            string? shown = null;
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (_, _) => { if (Application.OpenForms.Cast<Form>().FirstOrDefault(item => item.All().Any(c => c.Text.Contains("macro"))) is { } box) { shown = "macro"; timer.Dispose(); box.Close(); } };
-            timer.Start();
+            var shown = Answer("OK");
             form.All().OfType<Button>().First(item => Equals(item.Tag, Main)).PerformClick();
-            await Until(() => shown is not null);
+            await Until(() => shown.Any(text => text.Contains("Причина: macro")));
             await Harness.Pump(500);
             Assert.False(File.Exists(Path.Combine(folder, "launch-args.txt")));
             Assert.Null(form.Get<int?>("runningGamePid"));
@@ -173,7 +169,7 @@ public class GameTests
     }
 
     [Fact]
-    public void AGameStartedByHandGetsItsSessionAndItsEndClosesIt()
+    public void GameStartedByHandGetsSessionEndClosesIt()
     {
         using var web = Panel();
         Harness.Ui(async () =>
@@ -192,7 +188,7 @@ public class GameTests
     }
 
     [Fact]
-    public void AProcessListGoesOnlyWhenAllowedAndASnapshotNeedsItsConsent()
+    public void ProcessListOnlyOnAllowSnapshotNeedsConsent()
     {
         using var web = Panel(screenshot: false);
         Harness.Ui(async () =>
@@ -218,7 +214,7 @@ public class GameTests
     }
 
     [Fact]
-    public void ClosingWhileTheGameRunsAsksAndYesEndsTheGame()
+    public void ClosingWithGameAsksYesEndsIt()
     {
         using var web = Panel();
         Harness.Ui(async () =>
@@ -235,7 +231,7 @@ public class GameTests
     }
 
     [Fact]
-    public void FindingsAreReportedOnceAndQueuedOnDiskWhilePanelRefuses()
+    public void FindingsGoOnceAndQueueWhileRefused()
     {
         var folder = Folder("findings", "aimhelper.exe");
         var refuse = true;
@@ -261,7 +257,7 @@ public class GameTests
     }
 
     [Fact]
-    public void RulesMatchByNameKeywordAndHashWhileExceptionsWinAndTheCatalogIsCached()
+    public void RulesMatchExceptionsWinCatalogIsCached()
     {
         var names = new[] { "aimhelper.exe", "injectdocs.exe", "plain.exe", "injectx.exe" };
         var folder = Folder("rules", names);
@@ -288,7 +284,7 @@ public class GameTests
     }
 
     [Fact]
-    public void TheQueueDropsOldEntriesKeeps128AndAnEmptyOneRemovesItsFile()
+    public void QueueDropsOldKeeps128EmptyRemovesFile()
     {
         var file = Path.Combine(Harness.Home, "queue.json");
         string Entry(int hours) => $"{{\"EventId\":\"e\",\"RuleId\":\"r\",\"Name\":\"n\",\"ObservedUtc\":\"{DateTimeOffset.UtcNow.AddHours(-hours):O}\",\"ClientVersion\":\"3.1.7\",\"RuleVersion\":\"t1\"}}";
