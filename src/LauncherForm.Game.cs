@@ -57,7 +57,8 @@ internal sealed partial class LauncherForm
         return true;
     }
 
-    /// <summary>The consent choice that stands for this Steam ID, if any.</summary>
+    /// <summary>The consent choice that stands for this Steam ID and the current consent revision, if any.</summary>
     private LauncherPrivacy.Choice? ChoiceFor(string steam) =>
-        Volatile.Read(ref privacyChoice) is { } choice && choice.SteamId == steam ? choice : null;
+        Volatile.Read(ref privacyChoice) is { } choice && choice.SteamId == steam
+        && choice.ConsentRevision == privacyPolicy.ConsentRevision ? choice : null;
 }
