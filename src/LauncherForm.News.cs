@@ -70,13 +70,13 @@ internal sealed partial class LauncherForm
     }
 
     /// <summary>Shows the online readout when any own server answered, else the checking state, and repaints the scene.</summary>
-    private async Task RefreshServerSceneAsync(Action<GameServerMetrics> applyReadout, Action<string, GameServerMetrics> statusLiveState)
+    private Task RefreshServerSceneAsync(GameServerMetrics metrics, Action<GameServerMetrics> applyReadout, Action<string, GameServerMetrics> statusLiveState)
     {
-        GameServerMetrics metrics = await ServerStats();
-        if (IsDisposed) return;
+        if (IsDisposed) return Task.CompletedTask;
         if (metrics.Answered) applyReadout(metrics);
         else statusLiveState("П", metrics);
         InvalidateServerScene();
+        return Task.CompletedTask;
     }
 
     /// <summary>A modal notice of a new announcement with a close button.</summary>

@@ -264,7 +264,7 @@ internal sealed partial class LauncherForm : Form
         if (!string.IsNullOrWhiteSpace(featured?.ImageUrl))
             _ = LoadAnnouncementImageAsync(featured.ImageUrl);
         // Announcements stay first; the equal-sized Server Scene below reports metrics.
-        await RefreshServerSceneAsync(
+        await RefreshServerSceneAsync(live,
             applyReadout: value => announcementDate.Text = $"ОНЛАЙН: {value.Readout}",
             statusLiveState: (value, status) => announcementState.Text = $"●  {value}РОВЕРЯЕТСЯ • ПОСЛ. ПРОВЕРКА {DateTime.Now:HH:mm}");
         if (items.Count > 1)
