@@ -89,7 +89,7 @@ public class GameTests
     static async Task<(LauncherForm Form, Process Game)> Detected(string folder)
     {
         File.WriteAllText(Path.Combine(Harness.Home, ".local", "share", "FOX", "Launcher", "main-client.txt"), folder);
-        var form = new LauncherForm();
+        var form = new LauncherForm().Closes();
         form.Show();
         var game = Run(Path.Combine(folder, "RustClient.exe"));
         await Until(() => form.Get<int?>("antiCheatSessionPid") == game.Id);
@@ -134,7 +134,7 @@ public class GameTests
         using var web = Panel();
         Harness.Ui(async () =>
         {
-            using var form = new LauncherForm();
+            using var form = new LauncherForm().Closes();
             form.Show();
             form.All().OfType<Button>().First(item => Equals(item.Tag, Main)).PerformClick();
             await Until(() => form.Get<Form?>("startupOverlay") is { Visible: true });
@@ -157,7 +157,7 @@ public class GameTests
         using var web = Panel().Map("POST " + Api + "account", "{\"status\":\"temporary\",\"serverUtc\":\"2030-01-01T00:00:00Z\",\"reason\":\"macro\"}");
         Harness.Ui(async () =>
         {
-            using var form = new LauncherForm();
+            using var form = new LauncherForm().Closes();
             form.Show();
             var shown = Answer("OK");
             form.All().OfType<Button>().First(item => Equals(item.Tag, Main)).PerformClick();
@@ -275,7 +275,7 @@ public class GameTests
             Assert.Equal(new[] { "aimhelper.exe:name", "plain.exe:hash" }, found);
             catalog = "{\"settings\":{\"enabled\":true,\"interval\":1},\"rules\":[]}";
             await detector.Call("RefreshAsync", CancellationToken.None);
-            Assert.Single(web.Requests);
+            Assert.Single(web.Requests, request => request.StartsWith("GET " + Api + "signatures"));
             typeof(ProcessDetection).GetField("_catalogChecked", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(detector, 0L);
             await Assert.ThrowsAsync<System.Text.Json.JsonException>(() => detector.Call("RefreshAsync", CancellationToken.None));
             Assert.Equal("t1", detector.DatabaseVersion);

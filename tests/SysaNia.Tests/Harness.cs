@@ -59,6 +59,23 @@ internal static class Harness
 
     public static void Ui(Action body) => Ui(() => { body(); return Task.CompletedTask; });
 
+    /// <summary>
+    /// Disposing a form that was never closed does not raise FormClosed, so its timers and
+    /// anti-cheat session would outlive the test and reach the next test's web server; this
+    /// raises it at disposal.
+    /// </summary>
+    public static T Closes<T>(this T form) where T : Form
+    {
+        bool closed = false;
+        form.FormClosed += (_, _) => closed = true;
+        form.Disposed += (_, _) =>
+        {
+            if (!closed) typeof(Form).GetMethod("OnFormClosed", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(form, new object[] { new FormClosedEventArgs(CloseReason.None) });
+        };
+        return form;
+    }
+
     /// <summary>Reads a private field or property of the form (or any object).</summary>
     public static T Get<T>(this object owner, string name)
     {

@@ -27,7 +27,7 @@ public class ServerTests
         var partner = new TestQueryServer("RUSTVIBE", "Devblog 116", 4, 20, 28055);
         Harness.Ui(async () =>
         {
-            using var form = new LauncherForm();
+            using var form = new LauncherForm().Closes();
             form.Show();
             var status = form.Get<Label>("rustVibeServerStatus");
             await Until(() => status.Text == "● В сети 4/20");
@@ -68,7 +68,7 @@ public class ServerTests
         {
             Harness.Ui(async () =>
             {
-                using (var form = new LauncherForm())
+                using (var form = new LauncherForm().Closes())
                 {
                     form.Show();
                     await Until(() => DeckCards(form).Count == 2 && DeckCards(form)[1].All().Any(label => label.Text == "● Нет ответа"));
@@ -83,7 +83,7 @@ public class ServerTests
                 }
                 Assert.True(File.Exists(Cache));
                 web.Map(CatalogRoute, (_, _) => (500, ""));
-                using var next = new LauncherForm();
+                using var next = new LauncherForm().Closes();
                 Assert.Equal(new[] { "x5", "quiet" }, DeckCards(next).Select(card => card.Controls[1].Text));
                 next.Show();
                 next.Close();
@@ -169,7 +169,7 @@ public class ServerTests
         web.Map("POST /panel/api/client/launcher-presence", "{}");
         Harness.Ui(async () =>
         {
-            using var form = new LauncherForm();
+            using var form = new LauncherForm().Closes();
             string post = "POST /panel/api/client/launcher-presence {\"sessionId\":\"" + form.Get<string>("presenceId") + "\"}";
             form.Show();
             await Until(() => web.Requests.Contains(post));

@@ -88,7 +88,7 @@ public class SupportTests
         {
             Harness.Ui(async () =>
             {
-                using (var form = new LauncherForm())
+                using (var form = new LauncherForm().Closes())
                 {
                     form.Show();
                     var unread = form.Get<Label>("supportUnread");
@@ -127,7 +127,7 @@ public class SupportTests
                     Assert.Equal(9, read);
                 }
                 Assert.Equal(credential, Static("ReadSupportCredential", steam));
-                using (var next = new LauncherForm())
+                using (var next = new LauncherForm().Closes())
                 {
                     next.Show();
                     await Until(() => next.Get<Label>("supportUnread").Text == "Новых ответов нет");

@@ -59,7 +59,7 @@ public sealed class UpdateTests : IDisposable
         using var web = new TestWeb().Map("GET /launcher/latest.json", (_, _) => (200, manifest));
         Harness.Ui(async () =>
         {
-            using var form = new LauncherForm();
+            using var form = new LauncherForm().Closes();
             var button = form.Get<Button>("launcherUpdateButton");
             var banner = form.Get<Button>("guardVersion");
             form.Show();
@@ -126,7 +126,7 @@ public sealed class UpdateTests : IDisposable
             .Map("GET /launcher/SysaNia.exe", Release);
         Harness.Ui(async () =>
         {
-            using var form = new LauncherForm();
+            using var form = new LauncherForm().Closes();
             bool exitAsked = false;
             form.FormClosing += (_, e) => { if (e.CloseReason == CloseReason.ApplicationExitCall) { exitAsked = true; e.Cancel = true; } };
             using (new Dialogs(DialogResult.Yes))
@@ -188,7 +188,7 @@ public sealed class UpdateTests : IDisposable
             string[] shown = { };
             Harness.Ui(() =>
             {
-                using var form = new LauncherForm();
+                using var form = new LauncherForm().Closes();
                 shown = new[] { form.Get<Label>("updateCaption").Text, form.Get<Label>("footer").Text, form.Get<RichTextBox>("updateConsole").Text };
                 form.Show(); form.Close();
             });

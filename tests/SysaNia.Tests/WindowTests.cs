@@ -12,7 +12,7 @@ public class WindowTests
     {
         Harness.Ui(async () =>
         {
-            var form = new LauncherForm();
+            var form = new LauncherForm().Closes();
             form.Show();
             await Harness.Pump();
             var texts = form.All().Select(control => control.Text).ToList();
