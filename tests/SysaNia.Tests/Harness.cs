@@ -151,7 +151,9 @@ internal sealed class TestWeb : IDisposable
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             context.Response.StatusCode = status;
             context.Response.ContentType = text.StartsWith("<") ? "text/html; charset=utf-8" : "application/json";
-            await context.Response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
+            // Mono's asynchronous response write can stall for good, and with it every later request.
+            context.Response.ContentLength64 = bytes.Length;
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
         }
     }
