@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -105,9 +106,12 @@ internal sealed class AntiCheatClient
         {
             if (request.Kind == "processes" && await confirmInventory(pid, ct).ConfigureAwait(false))
             {
-                var processes = Process.GetProcesses();
-                var list = processes.Select(process => new { name = process.ProcessName, pid = process.Id }).ToList();
-                foreach (var process in processes) process.Dispose();
+                var list = new List<object>();
+                // A process that ends or can't be read while the list is built is left out, as in ProcessDetection.Scan.
+                foreach (var process in Process.GetProcesses())
+                    using (process)
+                        try { list.Add(new { name = process.ProcessName, pid = process.Id }); }
+                        catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or NotSupportedException) { }
                 (await ProcessDetection.SendAsync(HttpMethod.Post, "processes", session, new { requestId = request.Id, processes = list }, ct).ConfigureAwait(false)).Dispose();
             }
             else if (request.Kind == "snapshot")

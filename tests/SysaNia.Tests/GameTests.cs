@@ -202,12 +202,18 @@ public class GameTests
                 await Harness.Pump(1000);
                 Assert.DoesNotContain(web.Requests, line => line.StartsWith("POST " + Api + "processes"));
                 Answer("Передать");
-                requests.Enqueue("processes");
-                await Until(() => web.Requests.Any(line => line.StartsWith("POST " + Api + "processes")));
+                // Short-lived processes end while the list is read; the list goes without them.
+                using var churn = Process.Start("sh", "-c \"while :; do /bin/true; done\"")!;
+                try
+                {
+                    requests.Enqueue("processes");
+                    await Until(() => web.Requests.Any(line => line.StartsWith("POST " + Api + "processes")));
+                }
+                finally { churn.Kill(); }
                 Assert.Contains($"{{\"name\":\"RustClient\",\"pid\":{game.Id}}}", web.Requests.Last(line => line.StartsWith("POST " + Api + "processes")));
                 requests.Enqueue("snapshot");
                 await Until(() => form.Get<Label>("antiCheatStatus").Text == "● АНТИЧИТ: ЗАПРОС СНИМКА ОТКЛОНЁН");
-                Assert.DoesNotContain(web.Requests, line => line.StartsWith("POST " + Api + "snapshot"));
+                Assert.DoesNotContain(web.Requests, line => line.StartsWith("POST " + Api + "snapshot") || line.StartsWith("DELETE " + Api + "session"));
                 game.Kill();
             }
         });
