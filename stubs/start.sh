@@ -15,8 +15,9 @@ port=${SYSANIA_PORT:-5080}
 export SYSANIA_ENDPOINT=http://127.0.0.1:$port SYSANIA_RUN="$run" PATH="$root/stubs/bin:$PATH"
 dotnet "$root/stubs/StandIn/bin/Debug/net10.0/StandIn.dll" "$root/stubs/data" "$port" >"$run/standin.log" 2>&1 &
 pids=($!)
-# Waits until the stand-in answers, so the launcher's first requests reach it.
-for _ in $(seq 100); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
+# Waits until the stand-in says it is listening, so the launcher's first requests reach it; it is
+# not connected to meanwhile, as a connection while its listener starts can end it.
+for _ in $(seq 100); do grep -q "^stand-in listening" "$run/standin.log" && break; sleep 0.1; done
 launcher_env=()
 for part in "$root"/stubs/start.d/*.sh; do [ -e "$part" ] && source "$part"; done
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT

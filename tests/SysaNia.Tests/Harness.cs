@@ -26,6 +26,7 @@ internal static class Harness
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("SYSANIA_ENDPOINT", $"http://127.0.0.1:{Port}");
         Environment.SetEnvironmentVariable("ProgramFiles(x86)", Path.Combine(Home, "programs"));
+        TestWeb.Start();
     }
 
     private static readonly Lazy<SynchronizationContext> UiContext = new(() =>
@@ -119,34 +120,41 @@ internal static class Harness
     }
 }
 
-/// <summary>A small local web server for one test: routes "METHOD /path" to a reply.</summary>
+/// <summary>
+/// A small local web server for one test: routes "METHOD /path" to a reply. One listener on the
+/// port serves the whole run, started before any launcher exists, so that nothing connects to it
+/// while it starts; with no test's server open, it drops each connection, as a server that is down.
+/// </summary>
 internal sealed class TestWeb : IDisposable
 {
-    private readonly HttpListener listener = new();
+    private static readonly HttpListener listener = new();
+    private static TestWeb? open;
     private readonly Dictionary<string, Func<HttpListenerRequest, string, (int Status, string Body)>> routes = new();
     public readonly List<string> Requests = new();
 
-    public TestWeb()
+    public static void Start()
     {
         listener.Prefixes.Add($"http://127.0.0.1:{Harness.Port}/");
         listener.Start();
         _ = Task.Run(ServeAsync);
     }
 
+    public TestWeb() => open = this;
+
     public TestWeb Map(string route, Func<HttpListenerRequest, string, (int, string)> reply) { lock (routes) routes[route] = reply; return this; }
     public TestWeb Map(string route, string json) => Map(route, (_, _) => (200, json));
 
-    private async Task ServeAsync()
+    private static async Task ServeAsync()
     {
-        while (listener.IsListening)
+        while (true)
         {
-            HttpListenerContext context;
-            try { context = await listener.GetContextAsync(); } catch { return; }
+            HttpListenerContext context = await listener.GetContextAsync();
             string body;
             using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
+            if (Volatile.Read(ref open) is not { } web) { context.Response.Abort(); continue; }
             string key = context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath;
             Func<HttpListenerRequest, string, (int, string)>? reply;
-            lock (routes) { Requests.Add(key + " " + body); routes.TryGetValue(key, out reply); }
+            lock (web.routes) { web.Requests.Add(key + " " + body); web.routes.TryGetValue(key, out reply); }
             var (status, text) = reply?.Invoke(context.Request, body) ?? (404, "");
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             context.Response.StatusCode = status;
@@ -158,7 +166,7 @@ internal sealed class TestWeb : IDisposable
         }
     }
 
-    public void Dispose() { listener.Stop(); listener.Close(); }
+    public void Dispose() => Interlocked.CompareExchange(ref open, null, this);
 }
 
 /// <summary>A local A2S_INFO responder for one test; it asks for a challenge first.</summary>
