@@ -149,21 +149,27 @@ internal sealed class TestWeb : IDisposable
         while (true)
         {
             HttpListenerContext context = await listener.GetContextAsync();
-            string body;
-            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
-            if (Volatile.Read(ref open) is not { } web) { context.Response.Abort(); continue; }
-            string key = context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath;
-            Func<HttpListenerRequest, string, (int, string)>? reply;
-            lock (web.routes) { web.Requests.Add(key + " " + body); web.routes.TryGetValue(key, out reply); }
-            var (status, text) = reply?.Invoke(context.Request, body) ?? (404, "");
-            byte[] bytes = Encoding.UTF8.GetBytes(text);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = text.StartsWith("<") ? "text/html; charset=utf-8" : "application/json";
-            // Mono's asynchronous response write can stall for good, and with it every later request.
-            context.Response.ContentLength64 = bytes.Length;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            // A client that went away fails its own request only; the listener serves the whole run.
+            try { Answer(context); } catch (Exception error) when (error is IOException or HttpListenerException or ObjectDisposedException) { }
         }
+    }
+
+    private static void Answer(HttpListenerContext context)
+    {
+        string body;
+        using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
+        if (Volatile.Read(ref open) is not { } web) { context.Response.Abort(); return; }
+        string key = context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath;
+        Func<HttpListenerRequest, string, (int, string)>? reply;
+        lock (web.routes) { web.Requests.Add(key + " " + body); web.routes.TryGetValue(key, out reply); }
+        var (status, text) = reply?.Invoke(context.Request, body) ?? (404, "");
+        byte[] bytes = Encoding.UTF8.GetBytes(text);
+        context.Response.StatusCode = status;
+        context.Response.ContentType = text.StartsWith("<") ? "text/html; charset=utf-8" : "application/json";
+        // Mono's asynchronous response write can stall for good, and with it every later request.
+        context.Response.ContentLength64 = bytes.Length;
+        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+        context.Response.Close();
     }
 
     public void Dispose() => Interlocked.CompareExchange(ref open, null, this);
