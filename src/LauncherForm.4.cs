@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Net.Http;
+using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -47,6 +48,8 @@ internal sealed partial class LauncherForm : Form
             {
                 throw new InvalidDataException("Файл latest.json заполнен неверно.");
             }
+            // A two-part version such as "1.3" is read as 1.3.0, so it can be shown with three parts.
+            if (latestVersion.Build < 0) latestVersion = new Version(latestVersion.Major, latestVersion.Minor, 0);
 
             if (latestVersion <= LocalLauncherVersion)
             {
@@ -205,7 +208,9 @@ internal sealed partial class LauncherForm : Form
             // Removes any earlier result so that a result file found later belongs to this
             // install. A failed delete is ignored.
             try { File.Delete(UpdateResultPath); } catch { }
-            await File.WriteAllTextAsync(scriptPath, BuildUpdateScript(Environment.ProcessId, stagePath, Application.ExecutablePath, release.Sha256, UpdateResultPath, release.Version.ToString()));
+            // Saved with a byte order mark, so Windows PowerShell reads the script as UTF-8 and a
+            // path with non-ASCII letters, such as a Cyrillic user name, stays intact.
+            await File.WriteAllTextAsync(scriptPath, BuildUpdateScript(Environment.ProcessId, stagePath, Application.ExecutablePath, release.Sha256, UpdateResultPath, release.Version.ToString()), new UTF8Encoding(true));
             using Process startedUpdater = Process.Start(new ProcessStartInfo
             {
                 FileName = "powershell.exe",
@@ -347,7 +352,7 @@ internal sealed partial class LauncherForm : Form
             catch (IOException) when (File.Exists(destination))
             {
                 finalPath = Path.Combine(downloadDirectory,
-                    $"DorneRenChecker_v{checkerVersion.ToString(3)}_{DateTime.Now:yyyyMMdd_HHmmss}.exe");
+                    $"DorneRenChecker_v{checkerVersion.ToString(checkerVersion.Build < 0 ? 2 : 3)}_{DateTime.Now:yyyyMMdd_HHmmss}.exe");
                 // overwrite is false here, so a name clash throws, and the catch below deletes the
                 // staged file.
                 File.Move(stagePath, finalPath, overwrite: false);

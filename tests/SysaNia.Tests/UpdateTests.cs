@@ -143,6 +143,7 @@ public sealed class UpdateTests : IDisposable
         string call = File.ReadAllText(log).Trim();
         Assert.StartsWith("-NoProfile -NonInteractive -ExecutionPolicy Bypass -WindowStyle Hidden -File ", call);
         string scriptPath = call.Substring(call.IndexOf("-File ") + 6).Trim('"'), script = File.ReadAllText(scriptPath);
+        Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, File.ReadAllBytes(scriptPath).Take(3));
         Assert.Contains($"$expectedHash = '{Sha(Release).ToUpperInvariant()}'", script);
         Assert.Contains("$releaseVersion = '9.2.0'", script);
         string staged = script.Split('\n').First(line => line.StartsWith("$source = ")).Substring(11).TrimEnd('\r', '\'');
