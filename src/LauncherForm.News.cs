@@ -23,6 +23,7 @@ internal sealed partial class LauncherForm
             ShowAnnouncement(item, true);
             announcementPicture.Image?.Dispose();
             announcementPicture.Image = null;
+            announcementImageLoads++;
             if (!string.IsNullOrWhiteSpace(item.ImageUrl)) _ = LoadAnnouncementImageAsync(item.ImageUrl!);
         };
         return card;

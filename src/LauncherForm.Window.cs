@@ -37,6 +37,9 @@ internal sealed partial class LauncherForm
     private readonly Button mainPlayButton = new GuardButton(), aimPlayButton = new GuardButton(), devblog133PlayButton = new GuardButton(), devblog116PlayButton = new GuardButton(), rustVibePlayButton = new GuardButton();
     private readonly FlowLayoutPanel newsItems = new();
     private readonly PictureBox announcementPicture = new();
+    // Counts the times the picture was cleared for a new announcement, so an older image load
+    // that ends late is dropped.
+    private int announcementImageLoads;
     private readonly Label announcementState = new(), announcementTitle = new(), announcementDescription = new(), announcementDate = new();
     private readonly Button announcementDetails = new();
     private readonly FlowLayoutPanel announcementList = new();

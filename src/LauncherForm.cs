@@ -174,7 +174,8 @@ internal sealed partial class LauncherForm : Form
         {
             // The placeholder caption is drawn only while no image is set.
             if (announcementPicture.Image is not null) return;
-            TextRenderer.DrawText(e.Graphics, "FOX GUARD  •  НОВОСТИ ПРОЕКТА", new Font(GuardFont, 10, FontStyle.Bold),
+            using Font font = new(GuardFont, 10, FontStyle.Bold);
+            TextRenderer.DrawText(e.Graphics, "FOX GUARD  •  НОВОСТИ ПРОЕКТА", font,
                 announcementPicture.ClientRectangle, Color.FromArgb(112, 118, 128),
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
         };
@@ -260,6 +261,7 @@ internal sealed partial class LauncherForm : Form
         foreach (Control orphan in announcementPicture.Controls) { announcementPicture.Controls.Remove(orphan); orphan.Dispose(); }
         announcementPicture.Image?.Dispose();
         announcementPicture.Image = null;
+        announcementImageLoads++;
         // An image is loaded only for a featured item, not for the first-item fallback.
         if (!string.IsNullOrWhiteSpace(featured?.ImageUrl))
             _ = LoadAnnouncementImageAsync(featured.ImageUrl);
@@ -334,6 +336,7 @@ internal sealed partial class LauncherForm : Form
 
     private async Task LoadAnnouncementImageAsync(string url)
     {
+        int load = announcementImageLoads;
         if (!FoxWeb.TryMediaUri(url, out Uri imageUri)) return;
         FoxWeb.ApplyPinnedTls();
         using HttpClient client = new(new HttpClientHandler
@@ -350,16 +353,19 @@ internal sealed partial class LauncherForm : Form
                 ? await client.GetAsync(FoxWeb.FoxHost(imageUri.AbsoluteUri), HttpCompletionOption.ResponseHeadersRead) : include;
             response.EnsureSuccessStatusCode();
             byte[] bytes = await response.Content.ReadAsByteArrayAsync();
-            using MemoryStream stream = new(bytes);
+            // The stream is left open, as the image reads from it for as long as it is used.
+            MemoryStream stream = new(bytes);
 
             Image image = Image.FromStream(stream);
+            // A load that a later refresh replaced drops its image.
+            if (load != announcementImageLoads) { image.Dispose(); return; }
             announcementPicture.Image = image;
         }
         catch
         {
             // Any failure, including the 12-second timeout, a bad status or undecodable bytes,
             // leaves no image, so the placeholder returns.
-            announcementPicture.Image = null;
+            if (load == announcementImageLoads) announcementPicture.Image = null;
         }
     }
 }
