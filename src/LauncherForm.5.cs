@@ -482,7 +482,8 @@ namespace SysaNia
                 foreach (string executableName in new[] { "RustClient.exe", "Rust DirectX11.exe" })
                 {
                     string expectedPath = Path.Combine(directory, executableName);
-                    foreach (Process process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executableName)))
+                    Process[] running = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executableName));
+                    foreach (Process process in running)
                     {
                         try
                         {
@@ -493,7 +494,8 @@ namespace SysaNia
                             {
                                 // The first matching process wins. It is passed with true and no
                                 // address, unlike a launcher-started game, which passes false and
-                                // the server address.
+                                // the server address. The other processes of this name are released.
+                                foreach (Process other in running) if (other != process) other.Dispose();
                                 StartAntiCheatSession(process, true, null);
                                 return;
                             }

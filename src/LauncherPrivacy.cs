@@ -58,7 +58,7 @@ internal static class LauncherPrivacy
     /// The id must be exactly 17 digits because it also becomes the file name of the player's
     /// choice.
     /// </summary>
-    public static bool ValidSteam(string steamId) => Regex.IsMatch(steamId, "^[0-9]{17}$");
+    public static bool ValidSteam(string steamId) => Regex.IsMatch(steamId, @"^[0-9]{17}\z");
     public static Choice? Load(string steamId) => ValidSteam(steamId) ? Read<Choice>(steamId + ".json") : null;
     public static bool Save(Choice decision) => ValidSteam(decision.SteamId) && Write(decision.SteamId + ".json", decision);
 

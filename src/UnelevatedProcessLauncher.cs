@@ -36,12 +36,17 @@ internal static class UnelevatedProcessLauncher
         var deadline = DateTime.UtcNow + timeout;
         while (true)
         {
-            foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path)))
+            var running = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
+            foreach (var process in running)
             {
                 try
                 {
                     if (process.StartTime >= since && string.Equals(process.MainModule?.FileName, fullPath, StringComparison.OrdinalIgnoreCase))
+                    {
+                        // The other processes of this name are released; the match is handed on.
+                        foreach (var other in running) if (other != process) other.Dispose();
                         return process;
+                    }
                 }
                 catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or NotSupportedException) { }
                 process.Dispose();
