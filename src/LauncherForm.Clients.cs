@@ -51,7 +51,7 @@ namespace SysaNia
             };
             var date = new Label
             {
-                Text = ((DateTimeOffset?)post.PublishedAt?.ToLocalTime())?.ToString("dd.MM HH:mm") ?? "FOX",
+                Text = post.PublishedAt?.ToLocalTime().ToString("dd.MM HH:mm") ?? "FOX",
                 Font = new Font(GuardFont, 8f, FontStyle.Bold),
                 ForeColor = FoxOrange,
                 Location = new Point(0, 0),

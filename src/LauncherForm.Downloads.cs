@@ -197,7 +197,7 @@ internal sealed partial class LauncherForm : Form
                 // Both sides are 32 bytes, because the manifest hash was checked to be exactly 64
                 // hex digits. FixedTimeEquals compares them without stopping at the first
                 // differing byte.
-                if (!CryptographicOperations.FixedTimeEquals(Convert.FromHexString(Convert.ToHexString(actualHash)), Convert.FromHexString(release.Sha256)))
+                if (!CryptographicOperations.FixedTimeEquals(actualHash, Convert.FromHexString(release.Sha256)))
                 {
                     throw new InvalidDataException("Проверка SHA-256 не пройдена. Обновление отменено.");
                 }
@@ -334,7 +334,7 @@ internal sealed partial class LauncherForm : Form
                 AppendUpdateLog("Проверяем SHA-256 чекера…");
                 byte[] actualHash = await SHA256.HashDataAsync(verifyStream, timeout.Token);
                 if (!CryptographicOperations.FixedTimeEquals(
-                        Convert.FromHexString(Convert.ToHexString(actualHash)),
+                        actualHash,
                         Convert.FromHexString(sha256)))
                 {
                     throw new InvalidDataException("SHA-256 чекера не совпал. Скачанный файл удалён.");
