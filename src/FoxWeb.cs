@@ -51,14 +51,14 @@ internal static class FoxWeb
     }
 
     /// <summary>Asks for TLS 1.2 or newer: the older protocols are dropped from the process setting.</summary>
-    public static void ApplyPinnedTls() =>
+    public static void RequireTls12OrNewer() =>
         ServicePointManager.SecurityProtocol = (ServicePointManager.SecurityProtocol | SecurityProtocolType.Tls12)
 #pragma warning disable CS0618 // Ssl3 is obsolete: named here only to be switched off.
             & ~(SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11);
 #pragma warning restore CS0618
 
     /// <summary>A 403 from a media host other than the site, which then serves the same picture itself.</summary>
-    public static bool ResourceForbiddenBug(HttpResponseMessage response) =>
+    public static bool IsForbiddenByMediaHost(HttpResponseMessage response) =>
         response.StatusCode == HttpStatusCode.Forbidden
         && response.RequestMessage?.RequestUri?.AbsoluteUri.StartsWith(SiteMediaUrl, StringComparison.OrdinalIgnoreCase) == false;
 

@@ -41,9 +41,9 @@ internal static class HardwareIdentity
                 // All-zero and all-FF UUIDs are the SMBIOS "not set" values and identify no
                 // machine.
                 if (uuid == Guid.Empty || uuid == Guid.Parse("ffffffff-ffff-ffff-ffff-ffffffffffff")) return null;
-                using var salted = SHA256.Create();
+                using var sha256 = SHA256.Create();
                 // Salted SHA-256, kept to the first 32 hex characters (128 bits).
-                var value = Convert.ToHexString(salted.ComputeHash(Encoding.UTF8.GetBytes("FOX GUARD HWID v1:" + uuid.ToString("N"))))[..32];
+                var value = Convert.ToHexString(sha256.ComputeHash(Encoding.UTF8.GetBytes("FOX GUARD HWID v1:" + uuid.ToString("N"))))[..32];
                 return value.ToLowerInvariant();
             }
             offset += formattedLength;

@@ -65,10 +65,10 @@ internal sealed partial class LauncherForm : Form
         servers.Click += (_, _) => SelectSection("servers");
         nav.Controls.Add(servers);
 
-        var published = MakeButton("СОЗДАТЬ ЯРЛЫК", 16, 115, 158, 38, SurfaceRaised, Color.White);
-        published.Font = new Font(GuardFont, 8F, FontStyle.Bold);
-        published.Click += (_, _) => CreateDesktopShortcut();
-        nav.Controls.Add(published);
+        var shortcut = MakeButton("СОЗДАТЬ ЯРЛЫК", 16, 115, 158, 38, SurfaceRaised, Color.White);
+        shortcut.Font = new Font(GuardFont, 8F, FontStyle.Bold);
+        shortcut.Click += (_, _) => CreateDesktopShortcut();
+        nav.Controls.Add(shortcut);
 
         launcherUpdateButton.Text = "ПРОВЕРИТЬ ОБНОВЛЕНИЯ";
         launcherUpdateButton.SetBounds(16, 169, 158, 44);

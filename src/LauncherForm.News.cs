@@ -50,7 +50,7 @@ internal sealed partial class LauncherForm
     /// The key is "Area:state". The one area the launcher has is its announcements panel, which is
     /// marked with the state (for assistive tools) and repainted; no other screen opens.
     /// </summary>
-    private Task ShowBestFoxPanelAsync(string key)
+    private Task MarkPanelStateAsync(string key)
     {
         string[] parts = key.Split(new[] { ':' }, 2);
         if (parts[0] == "Announcements" && announcementPicture.Parent is { } panel)

@@ -394,7 +394,7 @@ internal sealed partial class LauncherForm : Form
         accountInfo = AddLabel(gateCard, "", 20, 104, 537, 108, 11, FontStyle.Regular, Muted);
         accountInfo.UseCompatibleTextRendering = true;
         accountInfo.AutoEllipsis = false;
-        var accountSupport = MakeButton("Служба поддержки ↗", 20, 227, 224, 42, FoxOrange, System.Drawing.Color.Black, GuardGlyph.Support);
+        var accountSupport = MakeButton("Служба поддержки ↗", 20, 227, 224, 42, FoxOrange, Color.Black, GuardGlyph.Support);
         accountSupport.Font = new Font(GuardFont, 10F, FontStyle.Bold);
         accountSupport.Click += (_, _) => OpenGuardLink(SupportUrl); gateCard.Controls.Add(accountSupport);
 
@@ -404,7 +404,7 @@ internal sealed partial class LauncherForm : Form
         privacyText.SetBounds(22, 137, 1090, 315);
         privacyPage.Controls.Add(privacyText);
         var privacyManage = MakeButton("Изменить разрешения", 22, 473, 241, 42,
-            FoxOrange, System.Drawing.Color.Black);
+            FoxOrange, Color.Black);
         privacyManage.Click += async (_, _) =>
         {
             // Changing permissions needs a valid SteamID, because choices are stored per account.
@@ -424,7 +424,7 @@ internal sealed partial class LauncherForm : Form
         var support = MakeSection("Поддержка FOX GUARD",
             "Помощь с подключением, аккаунтом и обработкой данных");
         var supportButton = MakeButton("Открыть службу поддержки", 22, 105, 287, 45,
-            FoxOrange, System.Drawing.Color.Black, GuardGlyph.Support);
+            FoxOrange, Color.Black, GuardGlyph.Support);
         supportButton.Click += (_, _) => OpenGuardLink(SupportUrl);
         var telegramButton = MakeButton("Telegram проекта", 327, 105, 216, 45, SurfaceRaised, Color.White);
         telegramButton.Click += (_, _) => OpenGuardLink("https://t.me/example_channel");
@@ -474,13 +474,13 @@ internal sealed partial class LauncherForm : Form
     /// </summary>
     private bool FillPartnerList(FlowLayoutPanel list)
     {
-        string[] originals = { "main", "aim", "133", "116", "rustvibe116" };
-        var backingServers = ReadServerLinks()
-            .Where(item => item != null && !originals.Contains(item.Id)
+        string[] builtInIds = { "main", "aim", "133", "116", "rustvibe116" };
+        var partnerServers = ReadServerLinks()
+            .Where(item => item != null && !builtInIds.Contains(item.Id)
                 && !string.IsNullOrWhiteSpace(item.Name)
                 && item.ClientProfile is "main" or "aim" or "133" or "116"
                 && IsServerAddress(item.Address)).Take(40).ToList();
-        foreach (var server in backingServers)
+        foreach (var server in partnerServers)
         {
             var card = Card(0, 0, 305, 103);
             card.BackColor = SurfaceRaised;
@@ -491,7 +491,7 @@ internal sealed partial class LauncherForm : Form
             var group = MakeButton("Группа ↗", 12, 63, 126, 31,
                 Background, Color.White, GuardGlyph.Group);
             group.Click += (_, _) => OpenGuardLink(server.ProjectUrl ?? "https://t.me/example_channel");
-            var play = MakeButton("Играть", 147, 63, 146, 31, FoxOrange, System.Drawing.Color.Black, GuardGlyph.Play);
+            var play = MakeButton("Играть", 147, 63, 146, 31, FoxOrange, Color.Black, GuardGlyph.Play);
             play.Click += (_, _) =>
             {
                 string profile = server.ClientProfile;
@@ -504,7 +504,7 @@ internal sealed partial class LauncherForm : Form
             card.Controls.AddRange(new Control[] { group, play });
             list.Controls.Add(card);
         }
-        return backingServers.Count > 0;
+        return partnerServers.Count > 0;
     }
 
     private void SelectSection(string key)

@@ -134,9 +134,9 @@ internal sealed partial class LauncherForm : Form
         // of the published deck gets them from its rank.
         bool wide = deck is null ? serverCards.Count < 3 : ranked;
         var card = SceneCard(246, 165, wide);
-        var cat = AddLabel(card, category, 14, 14, 133, 22, 9, FontStyle.Bold, wide ? TopRankGold : Color.FromArgb(255, 184, 125));
+        var categoryLabel = AddLabel(card, category, 14, 14, 133, 22, 9, FontStyle.Bold, wide ? TopRankGold : Color.FromArgb(255, 184, 125));
         var nameLabel = AddLabel(card, title, 14, 38, 218, 30, 14, FontStyle.Bold, Color.White);
-        var desc = AddLabel(card, description, 15, 67, 216, 18, 8.5f, FontStyle.Regular, Muted);
+        var descriptionLabel = AddLabel(card, description, 15, 67, 216, 18, 8.5f, FontStyle.Regular, Muted);
         var partner = MakeButton("Группа ↗", 156, 10, 76, 26, SurfaceRaised, Color.FromArgb(255, 209, 184), GuardGlyph.Group);
         partner.Font = new Font(GuardFont, 9, FontStyle.Bold); partner.AccessibleName = "Группа проекта " + title;
         // The link is looked up by project key on every click, so a newer catalog URL wins over
@@ -164,7 +164,7 @@ internal sealed partial class LauncherForm : Form
             if (GetClientDirectory(profile) is { } directory) LaunchGame(address, launchTitle, directory, GetClientExecutableName(profile));
         };
         card.Controls.AddRange(new Control[] { partner, copy, status, folder, pick, play });
-        var view = new ServerCardView(card, cat, nameLabel, desc, folder, partner, play);
+        var view = new ServerCardView(card, categoryLabel, nameLabel, descriptionLabel, folder, partner, play);
         if (deck is null) { Controls.Add(card); serverCards.Add(view); } else deck.Controls.Add(card);
         return view;
     }

@@ -271,7 +271,7 @@ internal sealed partial class LauncherForm : Form
             statusLiveState: (value, status) => announcementState.Text = $"●  {value}РОВЕРЯЕТСЯ • ПОСЛ. ПРОВЕРКА {DateTime.Now:HH:mm}");
         if (items.Count > 1)
         {
-            bool hasRawPanel = false;
+            bool hasUnnamedStatus = false;
             int ordinary = 0;
             // Lists at most three items after the first, indices 1 to 3, whichever item was
             // featured.
@@ -281,12 +281,12 @@ internal sealed partial class LauncherForm : Form
                 card.Width = 318;
                 announcementList.Controls.Add(card);
                 // Set when any listed item has a type or category that is not a named status.
-                hasRawPanel |= !IsNamedStatus(item.Type ?? item.Category);
+                hasUnnamedStatus |= !IsNamedStatus(item.Type ?? item.Category);
                 // Only the first two listed cards are recorded as seen; with five items, items 1
                 // and 2 are recorded, while item 3 is shown but not recorded.
                 if (ordinary++ < 2) AddSeenAnnouncement(item);
             }
-            if (hasRawPanel) await ShowBestFoxPanelAsync("Announcements:active");
+            if (hasUnnamedStatus) await MarkPanelStateAsync("Announcements:active");
         }
         ShowNewAnnouncementOnce(items);
     }
@@ -338,7 +338,7 @@ internal sealed partial class LauncherForm : Form
     {
         int load = announcementImageLoads;
         if (!FoxWeb.TryMediaUri(url, out Uri imageUri)) return;
-        FoxWeb.ApplyPinnedTls();
+        FoxWeb.RequireTls12OrNewer();
         using HttpClient client = new(new HttpClientHandler
         {
             ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
@@ -348,9 +348,9 @@ internal sealed partial class LauncherForm : Form
         client.Timeout = TimeSpan.FromSeconds(12);
         try
         {
-            using HttpResponseMessage include = await client.GetAsync(imageUri, HttpCompletionOption.ResponseHeadersRead);
-            using HttpResponseMessage response = FoxWeb.ResourceForbiddenBug(include)
-                ? await client.GetAsync(FoxWeb.FoxHost(imageUri.AbsoluteUri), HttpCompletionOption.ResponseHeadersRead) : include;
+            using HttpResponseMessage direct = await client.GetAsync(imageUri, HttpCompletionOption.ResponseHeadersRead);
+            using HttpResponseMessage response = FoxWeb.IsForbiddenByMediaHost(direct)
+                ? await client.GetAsync(FoxWeb.FoxHost(imageUri.AbsoluteUri), HttpCompletionOption.ResponseHeadersRead) : direct;
             response.EnsureSuccessStatusCode();
             byte[] bytes = await response.Content.ReadAsByteArrayAsync();
             // The stream is left open, as the image reads from it for as long as it is used.

@@ -17,13 +17,13 @@ internal static class LauncherPrivacy
 
     static LauncherPrivacy()
     {
-        HttpClientHandler h = new();
+        HttpClientHandler handler = new();
         // A 3xx reply is not followed, so it is not a success status and the cached policy is
         // returned.
-        h.AllowAutoRedirect = false;
+        handler.AllowAutoRedirect = false;
         // Replies over 512,000 bytes or slower than four seconds throw. RefreshAsync catches this,
         // but SyncAsync passes it to the caller.
-        Http = new(h) { Timeout = TimeSpan.FromSeconds(4), MaxResponseContentBufferSize = 512_000 };
+        Http = new(handler) { Timeout = TimeSpan.FromSeconds(4), MaxResponseContentBufferSize = 512_000 };
     }
 
     /// <summary>Returns the saved policy, or the copy embedded in the executable
@@ -33,23 +33,23 @@ internal static class LauncherPrivacy
         // A saved policy needs a body of at least two characters; otherwise the embedded copy is
         // used.
         if (Read<Policy>("policy.json") is { Body.Length: > 1 } saved) return saved;
-        using Stream s = typeof(LauncherPrivacy).Assembly.GetManifestResourceStream("FOXGuardPrivacy")!;
-        using StreamReader r = new(s);
-        return new("1.0", "1.0", "1.0", r.ReadToEnd(), DateTimeOffset.Parse("2026-11-26T00:00:00Z"));
+        using Stream stream = typeof(LauncherPrivacy).Assembly.GetManifestResourceStream("FOXGuardPrivacy")!;
+        using StreamReader reader = new(stream);
+        return new("1.0", "1.0", "1.0", reader.ReadToEnd(), DateTimeOffset.Parse("2026-11-26T00:00:00Z"));
     }
 
     public static async Task<(Policy Policy, bool Fresh)> RefreshAsync(CancellationToken ct = default)
     {
         try
         {
-            using HttpResponseMessage r = await Http.GetAsync(Root + "client/privacy/policy", ct).ConfigureAwait(false);
-            if (!r.IsSuccessStatusCode) return (Cached(), false);
-            Policy? p = await r.Content.ReadFromJsonAsync<Policy>(Json, ct).ConfigureAwait(false);
+            using HttpResponseMessage response = await Http.GetAsync(Root + "client/privacy/policy", ct).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode) return (Cached(), false);
+            Policy? policy = await response.Content.ReadFromJsonAsync<Policy>(Json, ct).ConfigureAwait(false);
             // A reply with any empty field is not saved, so the stored copy is never replaced by
             // an incomplete one.
-            if (p is null || p.Revision.Length == 0 || p.ConsentRevision.Length == 0 || p.Version.Length == 0 || p.Body.Length == 0) return (Cached(), false);
-            Write("policy.json", p);
-            return (p, true);
+            if (policy is null || policy.Revision.Length == 0 || policy.ConsentRevision.Length == 0 || policy.Version.Length == 0 || policy.Body.Length == 0) return (Cached(), false);
+            Write("policy.json", policy);
+            return (policy, true);
         }
         catch { return (Cached(), false); }
     }
@@ -66,28 +66,28 @@ internal static class LauncherPrivacy
     /// when the server's consent revision matches the decision's.</summary>
     public static async Task<bool> SyncAsync(Choice decision, CancellationToken ct)
     {
-        using HttpResponseMessage t = await Http.GetAsync(Root + "client/privacy/ticket?steamId=" + Uri.EscapeDataString(decision.SteamId), ct).ConfigureAwait(false);
-        if (!t.IsSuccessStatusCode) return false;
-        Stream stream = await t.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        using HttpResponseMessage ticketResponse = await Http.GetAsync(Root + "client/privacy/ticket?steamId=" + Uri.EscapeDataString(decision.SteamId), ct).ConfigureAwait(false);
+        if (!ticketResponse.IsSuccessStatusCode) return false;
+        Stream stream = await ticketResponse.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         using JsonDocument ticket = JsonDocument.Parse(stream);
         // Without a ticket, or when the server's consent revision differs from the one the player
         // saw, nothing is posted.
-        JsonElement tr = ticket.RootElement; if (!tr.TryGetProperty("ticket", out JsonElement tk) || !tr.TryGetProperty("consentRevision", out JsonElement rev) || rev.GetString() != decision.ConsentRevision) return false;
-        using HttpResponseMessage r = await Http.PostAsJsonAsync(Root + "client/privacy/decision", new
+        JsonElement reply = ticket.RootElement; if (!reply.TryGetProperty("ticket", out JsonElement ticketValue) || !reply.TryGetProperty("consentRevision", out JsonElement revision) || revision.GetString() != decision.ConsentRevision) return false;
+        using HttpResponseMessage response = await Http.PostAsJsonAsync(Root + "client/privacy/decision", new
         {
-            ticket = tk.GetString(), ConsentRevision = decision.ConsentRevision, Accepted = decision.Accepted,
+            ticket = ticketValue.GetString(), ConsentRevision = decision.ConsentRevision, Accepted = decision.Accepted,
             Screenshot = decision.Screenshot, HardwareId = decision.HardwareId
         }, ct).ConfigureAwait(false);
-        return r.IsSuccessStatusCode;
+        return response.IsSuccessStatusCode;
     }
 
     private static T? Read<T>(string name) where T : class
     {
         try
         {
-            FileInfo f = new(Path.Combine(Data, name));
+            FileInfo file = new(Path.Combine(Data, name));
             // Files over 512,000 bytes are treated as absent, like unreadable or malformed ones.
-            return f.Exists && f.Length <= 512_000 ? JsonSerializer.Deserialize<T>(File.ReadAllText(f.FullName), Json) : null;
+            return file.Exists && file.Length <= 512_000 ? JsonSerializer.Deserialize<T>(File.ReadAllText(file.FullName), Json) : null;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return null; }
     }
