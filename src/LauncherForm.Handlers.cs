@@ -205,7 +205,7 @@ internal sealed partial class LauncherForm : Form
         window.ShowDialog(this);
     }
 
-    private static string SupportCredentialPath(string steam) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FOX", "Launcher", "support", steam + ".bin");
+    private static string SupportCredentialPath(string steam) => Path.Combine(LauncherData, "support", steam + ".bin");
 
     private static string? ReadSupportCredential(string steam)
     {

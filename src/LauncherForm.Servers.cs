@@ -18,7 +18,7 @@ internal sealed partial class LauncherForm
     private static readonly string RustVibeServerAddress = $"{RustVibeHost}:{RustVibeGamePort}";
     private const string RustVibeProjectUrl = "https://t.me/example_partner_channel";
 
-    private static readonly string ServerCatalogCache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FOX", "Launcher", "servers.json");
+    private static readonly string ServerCatalogCache = Path.Combine(LauncherData, "servers.json");
     private static readonly HttpClient ServerCatalogHttp = new() { Timeout = TimeSpan.FromSeconds(8) };
     private static readonly JsonSerializerOptions ServerCatalogJson = new(JsonSerializerDefaults.Web);
     private static readonly HttpClient PresenceHttp = new() { Timeout = TimeSpan.FromSeconds(5) };
