@@ -1,10 +1,7 @@
 using System.Diagnostics;
-using System.Drawing;
-using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 using System.Security.Cryptography;
 
 namespace SysaNia;

@@ -1,11 +1,3 @@
-using System.ComponentModel;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Drawing.Drawing2D;
-
 namespace SysaNia;
 
 internal sealed partial class LauncherForm : Form

@@ -1,9 +1,5 @@
 using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using Microsoft.Win32;
 
 namespace SysaNia;
 

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Drawing;
 using static SysaNia.LauncherPrivacy;
 
 namespace SysaNia;

@@ -1,5 +1,3 @@
-using System.Drawing;
-using System.IO;
 using System.Xml.Linq;
 
 namespace SysaNia;

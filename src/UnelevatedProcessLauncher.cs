@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 
