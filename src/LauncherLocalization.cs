@@ -410,9 +410,9 @@ internal static class LauncherLocalization
                     string source = sourceIndex == 0 ? pair.Key : pair.Value[sourceIndex - 1];
                     if (TryMatchPattern(russian, source, out string[] matchedArguments))
                     {
-                        // The language's integer value is used as the slot: 0 selects the key and
-                        // 1..3 select the array entry. Values outside 0..3 would throw here.
-                        string template = (int)language == 0 ? pair.Key : pair.Value[(int)language - 1];
+                        // Russian selects the key, and the other languages' values 1..3 select the
+                        // array entry. Values outside 0..3 would throw here.
+                        string template = language == LauncherLanguage.Russian ? pair.Key : pair.Value[(int)language - 1];
                         for (var index = 0; index < matchedArguments.Length; index++)
                         {
                             // Each captured value replaces its numbered placeholder. For example,
