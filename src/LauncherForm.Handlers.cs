@@ -310,5 +310,5 @@ internal sealed partial class LauncherForm : Form
     internal static string? GetSteamPath(RegistryKey? key) => key?.GetValue("SteamPath") as string;
 
     private sealed record LauncherRelease(Version Version, string Sha256, long SizeBytes);
-    private sealed partial record TelegramPost(string Url, DateTimeOffset? PublishedAt, string Text);
+    private sealed record TelegramPost(string Url, DateTimeOffset? PublishedAt, string Text);
 }

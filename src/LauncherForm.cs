@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using static SysaNia.LauncherPrivacy;
 
 namespace SysaNia;
@@ -319,15 +320,15 @@ internal sealed partial class LauncherForm : Form
         catch { }
     }
 
-    private static string CleanAnnouncementText(string value) => System.Text.RegularExpressions.Regex.Replace(
-        System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(System.Net.WebUtility.HtmlDecode(value ?? ""),
+    private static string CleanAnnouncementText(string value) => Regex.Replace(
+        Regex.Replace(Regex.Replace(Regex.Replace(System.Net.WebUtility.HtmlDecode(value ?? ""),
             @"\[([^\]]+)\]\(https?://[^)]+\)", "$1"), @"<https?://[^>]+>", "").Replace("**", "").Replace("__", "").Replace("~~", "").Replace("`", ""),
             @"(?m)^\s{0,3}#{1,6}\s*", ""), @"(?m)^\s*[-*+]\s+", "• ").Trim();
 
     private static string ToAnnouncementPreview(string value)
     {
         // Collapses all whitespace, line breaks included, so the preview is a single line.
-        string text = System.Text.RegularExpressions.Regex.Replace(CleanAnnouncementText(value), @"\s+", " ").Trim();
+        string text = Regex.Replace(CleanAnnouncementText(value), @"\s+", " ").Trim();
         // The result never exceeds 150 characters: a 200-character text keeps its first 149
         // characters, trailing spaces trimmed, plus "…".
         return text.Length <= 150 ? text : text[..149].TrimEnd() + "…";
