@@ -21,12 +21,21 @@ internal sealed partial class LauncherForm
         card.Click += (_, _) =>
         {
             ShowAnnouncement(item, true);
-            announcementPicture.Image?.Dispose();
-            announcementPicture.Image = null;
-            announcementImageLoads++;
+            ClearAnnouncementPicture();
             if (!string.IsNullOrWhiteSpace(item.ImageUrl)) _ = LoadAnnouncementImageAsync(item.ImageUrl!);
         };
         return card;
+    }
+
+    /// <summary>
+    /// Disposes and clears the picture for a new announcement; a load still running for an older
+    /// one then drops its image.
+    /// </summary>
+    private void ClearAnnouncementPicture()
+    {
+        announcementPicture.Image?.Dispose();
+        announcementPicture.Image = null;
+        announcementImageLoads++;
     }
 
     /// <summary>The site's named announcement types, in any case.</summary>

@@ -259,9 +259,7 @@ internal sealed partial class LauncherForm : Form
         // The previous image is disposed and cleared first, so the placeholder text draws while
         // the new one loads.
         foreach (Control orphan in announcementPicture.Controls) { announcementPicture.Controls.Remove(orphan); orphan.Dispose(); }
-        announcementPicture.Image?.Dispose();
-        announcementPicture.Image = null;
-        announcementImageLoads++;
+        ClearAnnouncementPicture();
         // An image is loaded only for a featured item, not for the first-item fallback.
         if (!string.IsNullOrWhiteSpace(featured?.ImageUrl))
             _ = LoadAnnouncementImageAsync(featured.ImageUrl);
